@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ZaltaVan.App.Service.Grpc;
 using ZaltaVan.Core.External.GrpcDotNetNamedPipes;
-using ZaltaVanAPI;
 using ZaltaVanGrpcAPI;
 
 namespace ZaltaVan.App.Service;
@@ -120,7 +119,7 @@ public sealed class WindowsBackgroundService : BackgroundService
             {
                 var options = new NamedPipeServerOptions
                 {
-                    PipeSecurity = CreateSystemIoPipeSecurity()
+                    PipeSecurity = OperatingSystem.IsWindows() ? CreateSystemIoPipeSecurity() : null
                 };
 
                 // The pipe name is shared with the client, so changing it breaks the connection to

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using ZaltaVan.App.Service.Nlog.CommonLoggers;
+using static ZaltaVan.App.Service.Nlog.CommonLoggers;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using Microsoft.Extensions.Logging;

@@ -1,7 +1,7 @@
 namespace ZaltaVan.App.Service.Licensing;
 
 using System.Linq;
-using ZaltaVan.App.Service.Nlog.CommonLoggers;
+using static ZaltaVan.App.Service.Nlog.CommonLoggers;
 using ZaltaVan.Connect.Service.Properties;
 
 /// <summary>

@@ -2,7 +2,7 @@ namespace ZaltaVan.App.Service.Licensing;
 
 using System.Security.Cryptography;
 using System.Text;
-using ZaltaVan.App.Service.Nlog.CommonLoggers;
+using static ZaltaVan.App.Service.Nlog.CommonLoggers;
 
 /// <summary>
 /// Checks license signatures with ECDSA over SHA-256 against the embedded root public key.

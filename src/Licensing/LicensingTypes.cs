@@ -6,7 +6,8 @@ namespace ZaltaVan.App.Service.Licensing
         Perpetual = 0,
         Subscription = 1,
         Maintenance = 2,
-        SeatAddon = 3
+        SeatAddon = 3,
+        MetricSwitch = 4
     }
 
     public enum SeatMetric
