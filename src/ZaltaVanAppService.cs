@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using ZaltaVan.App.Service.Feedback;
+using ZaltaVan.App.Service.Update;
 using ZaltaVan.Connect.Service.Properties;
 using ZaltaVan.Core;
 using ZaltaVan.Core.Native;
@@ -20,6 +21,7 @@ public sealed class ZaltaVanAppService
     private readonly ZaltaVanProfileManager _profileManager;
     private FeedbackManager _feedbackManager = null;
     private readonly Lock _settingsLock = new Lock();
+    private readonly UpdateManager _updateManager;
 
     public ZaltaVanAppService(ILoggerFactory loggerFactory)
     {
@@ -32,6 +34,28 @@ public sealed class ZaltaVanAppService
         _profileManager = new ZaltaVanProfileManager(ApplicationEx.AppProfilesFolderPath);
         BuildDirectoryStructure();
         AdjustConfigParametersLocked();
+
+        // Created unscheduled, so a schedule that SetSchedule refuses still lets the service start.
+        _updateManager = new UpdateManager(Settings.Default.LastUpdateCheck, UpdateSchedule.Never, Settings.Default.InstanceID.ToString());
+        ApplyUpdateScheduleLocked();
+    }
+
+    /// <summary>
+    /// Caller must hold _settingsLock. SetSchedule ignores an unchanged schedule; one it refuses is
+    /// logged and leaves checks unscheduled.
+    /// </summary>
+    private void ApplyUpdateScheduleLocked()
+    {
+        var s = Settings.Default;
+        var schedule = s.AutoUpdate ? (UpdateSchedule)s.UpdateCheckSchedule : UpdateSchedule.Never;
+        try
+        {
+            _updateManager.SetSchedule(schedule);
+        }
+        catch (ArgumentOutOfRangeException e)
+        {
+            Nlog.CommonLoggers.AppLogger.Error($"Unsupported update check schedule {schedule}: {e.Message}");
+        }
     }
 
     /// <summary>
@@ -79,7 +103,8 @@ public sealed class ZaltaVanAppService
             ApplicationEx.SvcProfilesFolderPath,
             ApplicationEx.SvcLogsFolderPath,
             ApplicationEx.SvcDumpFolderPath,
-            ApplicationEx.SvcLicenseFolderPath
+            ApplicationEx.SvcLicenseFolderPath,
+            ApplicationEx.AppUpdateFolderPath
         ];
 
         foreach (var arg in dirs)
@@ -197,6 +222,7 @@ public sealed class ZaltaVanAppService
         using (_settingsLock.EnterScope())
         {
             AdjustConfigParametersLocked();
+            ApplyUpdateScheduleLocked();
         }
     }
 

@@ -1,5 +1,6 @@
 using ZaltaVan.App.Service.External.HttpProgress;
 using ZaltaVan.App.Service.Nlog;
+using ZaltaVan.Connect.Service.Properties;
 using ZaltaVan.Core.Extensions;
 using ZaltaVan.Core.Native;
 using FluentScheduler;
@@ -133,7 +134,7 @@ public class UpdateManager
         IsFailure = false;
         _inProgress = true;
         _jsonDownloader =
-            new UpdateJsonDownloader(_appInstanceId ?? string.Empty, timeout: 300);
+            new UpdateJsonDownloader(_appInstanceId ?? string.Empty, Settings.Default.UpdateUrl, timeout: 300);
         _jsonDownloader.GetJsonAsyncComplete += (s, e) =>
         {
             var cancelled = e.Cancelled;

@@ -31,6 +31,11 @@ public sealed class ServiceFixture : IDisposable
         PortableSettingsProviderBase.SettingsDirectory = ApplicationEx.AppConfigFolderPath;
         PortableSettingsProvider.ApplyProvider(Settings.Default);
 
+        Web = new WebStandIn(Path.Combine(Root, "web"));
+        Settings.Default.UpdateUrl = Web.Url + "/_api/updates/zaltavan-connect";
+        Settings.Default.FeedbackUrl = Web.Url + "/_api/feedback";
+        Settings.Default.Save();
+
         _host = Host.CreateDefaultBuilder()
             .ConfigureServices(services =>
             {
@@ -44,6 +49,8 @@ public sealed class ServiceFixture : IDisposable
     }
 
     public ZaltaVanAppService AppService { get; }
+
+    public WebStandIn Web { get; }
 
     public ZaltaVanGrpcApp.ZaltaVanGrpcAppClient Client { get; }
 
@@ -69,6 +76,7 @@ public sealed class ServiceFixture : IDisposable
     {
         _host.StopAsync().Wait();
         _host.Dispose();
+        Web.Dispose();
     }
 
     private sealed class Scope(Action end) : IDisposable
