@@ -1,6 +1,7 @@
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using Xunit;
+using ZaltaVan.App.Service.Sentry;
 using ZaltaVan.Connect.Service.Properties;
 using ZaltaVanGrpcAPI;
 
@@ -22,8 +23,12 @@ public class SettingsTests(ServiceFixture fixture)
         config.AllowedIPs = "";
         config.DisallowedApps = "game.exe";
         config.Jc = 4;
+        config.EnableAnalytics = true;
 
         Assert.Equal(0, _client.RpcSetServiceConfig(config).Status);
+        // Crash reports are gated live by EnableAnalytics.
+        Assert.True(SentrySupport.IsEnabled);
+        SentrySupport.IsEnabled = false;
         // AdjustConfigParametersLocked changes the values in memory only; a read reloads the file.
         Assert.Equal(0, Settings.Default.ConnectionTimeout);
         Assert.Equal("0.0.0.0/0,::/0", Settings.Default.AllowedIPs);

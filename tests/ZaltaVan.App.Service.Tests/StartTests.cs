@@ -22,6 +22,13 @@ public class StartTests
         var root = Directory.CreateTempSubdirectory("zaltavan-start-").FullName;
         var data = Path.Combine(root, "data");
         var tmp = Directory.CreateDirectory(Path.Combine(root, "tmp")).FullName;
+        // Crash dumps left by earlier runs, oldest first: the start keeps the 30 newest.
+        var dumps = Directory.CreateDirectory(Path.Combine(data, "ZaltaVan", "Service", "Dumps")).FullName;
+        for (var i = 0; i < 32; i++)
+        {
+            File.WriteAllText(Path.Combine(dumps, $"crash{i:D2}.dmp"), "dump");
+            Thread.Sleep(10);
+        }
 
         var first = RunOnce(data, tmp);
         var configFile = Path.Combine(data, "ZaltaVan", "Config", "zaltavan.config");
@@ -30,6 +37,9 @@ public class StartTests
             .Select(File.ReadAllText));
         Assert.Contains("The service is exiting", log);
         Assert.Contains("[SHUTDOWN] OnShutdown completed", log);
+        Assert.Contains("Failed to subscribe to SystemEvents.PowerModeChanged", log);
+        Assert.Equal(30, Directory.GetFiles(dumps).Length);
+        Assert.False(File.Exists(Path.Combine(dumps, "crash01.dmp")));
 
         Assert.Equal(first, RunOnce(data, tmp));
     }
