@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using ZaltaVan.App.Service.Feedback;
+using ZaltaVan.App.Service.Licensing;
 using ZaltaVan.Connect.Service.Properties;
 using ZaltaVan.Core;
 using ZaltaVan.Core.Native;
@@ -21,6 +22,8 @@ public sealed class ZaltaVanAppService
     private FeedbackManager _feedbackManager = null;
     private readonly Lock _settingsLock = new Lock();
 
+    internal LicenseManager LicenseManager { get; }
+
     public ZaltaVanAppService(ILoggerFactory loggerFactory)
     {
         // The logger category is the gRPC class, so entries appear under that name.
@@ -31,6 +34,7 @@ public sealed class ZaltaVanAppService
 
         _profileManager = new ZaltaVanProfileManager(ApplicationEx.AppProfilesFolderPath);
         BuildDirectoryStructure();
+        LicenseManager = new LicenseManager(ApplicationEx.SvcLicenseFolderPath, Settings.Default.ActiveLicenseID);
         AdjustConfigParametersLocked();
     }
 

@@ -6,6 +6,7 @@ using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using Microsoft.Extensions.Logging;
 using ZaltaVan.App.Service.Feedback;
+using ZaltaVan.App.Service.Licensing;
 using ZaltaVanGrpcAPI;
 using ZaltaVan.Connect.Service.Properties;
 using Empty = Google.Protobuf.WellKnownTypes.Empty;
@@ -671,29 +672,78 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
 
     public override Task<RpcLicenseListResponse> RpcGetLicenses(Empty request, ServerCallContext context)
     {
-        var response = new RpcLicenseListResponse()
-        {
-            ActiveLicenseId = string.Empty
-        };
+        AppLogger.Info("Listing licenses");
 
-        return Task.FromResult(response);
+        if (Settings.Default.ProhibitLicenseList)
+        {
+            AppLogger.Info("[GRPC] License listing is prohibited");
+            throw new RpcException(new Status(StatusCode.PermissionDenied, "License listing is prohibited"));
+        }
+
+        return Task.FromResult(ListLicenses());
     }
 
     public override Task<RpcLicenseListResponse> RpcReloadLicenses(Empty request, ServerCallContext context)
     {
+        AppLogger.Info("Reloading licenses");
+
+        if (Settings.Default.ProhibitLicenseList)
+        {
+            AppLogger.Info("[GRPC] License listing is prohibited");
+            throw new RpcException(new Status(StatusCode.PermissionDenied, "License listing is prohibited"));
+        }
+
+        _appService.LicenseManager.LoadAllLicenses();
+
+        return Task.FromResult(ListLicenses());
+    }
+
+    private RpcLicenseListResponse ListLicenses()
+    {
+        var manager = _appService.LicenseManager;
         var response = new RpcLicenseListResponse()
         {
-            ActiveLicenseId = string.Empty
+            ActiveLicenseId = manager.ActiveLicenseId ?? string.Empty
         };
 
-        return Task.FromResult(response);
+        foreach (var store in manager.Licenses)
+        {
+            var effective = store.Effective;
+            response.Licenses.Add(new RpcLicenseEntry
+            {
+                LicenseId = store.Base.LicenseId ?? string.Empty,
+                LicenseType = store.Base.Kind.ToString(),
+                Owner = store.Base.Owner ?? string.Empty,
+                ContractUntil = effective.EffectiveContractUntil?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty,
+                Seats = effective.EffectiveSeats,
+                Metric = effective.Metric.ToString(),
+                Summary = effective.Summary,
+                IsExpired = effective.IsExpired
+            });
+        }
+
+        return response;
     }
+
+    private static int LicenseStatus(LicenseCode code) => code == LicenseCode.LIC_OK ? 0 : unchecked((int)0xc00f0001);
+
+    private static string LicenseMessage(LicenseCode code) => code == LicenseCode.LIC_OK ? string.Empty : code.ToString();
 
     public override Task<RpcAddLicenseResponse> RpcAddLicense(RpcAddLicenseRequest request, ServerCallContext context)
     {
+        AppLogger.Info("Adding license");
+
+        if (Settings.Default.ProhibitLicenseImport)
+        {
+            AppLogger.Info("[GRPC] License import is prohibited");
+            throw new RpcException(new Status(StatusCode.PermissionDenied, "License import is prohibited"));
+        }
+
+        var code = _appService.LicenseManager.AddLicense(request.License);
         var response = new RpcAddLicenseResponse
         {
-            Status = unchecked((int)0xc00f0001)
+            Status = LicenseStatus(code),
+            Message = LicenseMessage(code)
         };
 
         return Task.FromResult(response);
@@ -701,9 +751,19 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
 
     public override Task<RpcRemoveLicenseResponse> RpcRemoveLicense(RpcRemoveLicenseRequest request, ServerCallContext context)
     {
+        AppLogger.Info("Removing license " + request.LicenseId);
+
+        if (Settings.Default.ProhibitLicenseDeletion)
+        {
+            AppLogger.Info("[GRPC] License deletion is prohibited");
+            throw new RpcException(new Status(StatusCode.PermissionDenied, "License deletion is prohibited"));
+        }
+
+        var code = _appService.LicenseManager.RemoveLicenseById(request.LicenseId);
         var response = new RpcRemoveLicenseResponse
         {
-            Status = unchecked((int)0xc00f0001)
+            Status = LicenseStatus(code),
+            Message = LicenseMessage(code)
         };
 
         return Task.FromResult(response);
@@ -711,9 +771,20 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
 
     public override Task<RpcSetActiveLicenseResponse> RpcSetActiveLicense(RpcSetActiveLicenseRequest request, ServerCallContext context)
     {
+        AppLogger.Info("Setting active license " + request.LicenseId);
+
+        if (Settings.Default.ProhibitLicenseSetActive)
+        {
+            AppLogger.Info("[GRPC] License activation is prohibited");
+            throw new RpcException(new Status(StatusCode.PermissionDenied, "License activation is prohibited"));
+        }
+
+        // SetActiveLicenseExternal answers only yes or no; no is an id that matches no loaded base.
+        var code = _appService.LicenseManager.SetActiveLicenseExternal(request.LicenseId) ? LicenseCode.LIC_OK : LicenseCode.LIC_NOT_FOUND;
         var response = new RpcSetActiveLicenseResponse
         {
-            Status = unchecked((int)0xc00f0001)
+            Status = LicenseStatus(code),
+            Message = LicenseMessage(code)
         };
 
         return Task.FromResult(response);
