@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using ZaltaVan.App.Service.Feedback;
+using ZaltaVan.App.Service.Licensing;
 using ZaltaVan.App.Service.Update;
 using ZaltaVan.Connect.Service.Properties;
 using ZaltaVan.Core;
@@ -23,6 +24,8 @@ public sealed class ZaltaVanAppService
     private readonly Lock _settingsLock = new Lock();
     private readonly UpdateManager _updateManager;
 
+    internal LicenseManager LicenseManager { get; }
+
     public ZaltaVanAppService(ILoggerFactory loggerFactory)
     {
         // The logger category is the gRPC class, so entries appear under that name.
@@ -33,6 +36,7 @@ public sealed class ZaltaVanAppService
 
         _profileManager = new ZaltaVanProfileManager(ApplicationEx.AppProfilesFolderPath);
         BuildDirectoryStructure();
+        LicenseManager = new LicenseManager(ApplicationEx.SvcLicenseFolderPath, Settings.Default.ActiveLicenseID);
         AdjustConfigParametersLocked();
 
         // Created unscheduled, so a schedule that SetSchedule refuses still lets the service start.
