@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
@@ -78,26 +77,17 @@ public class FeedbackTests(ServiceFixture fixture)
     [Fact]
     public void SendPostsTheFieldsAndTheArchive()
     {
-        var folder = Directory.CreateTempSubdirectory().FullName;
-        using var web = Process.Start(new ProcessStartInfo("python3", [Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/web/server.py"), folder]) { RedirectStandardOutput = true })!;
-        try
-        {
-            using var url = ServiceFixture.Setting(s => s.FeedbackUrl = web.StandardOutput.ReadLine() + "/_api/feedback");
-            _client.RpcFeedbackStart(new Empty());
-            var built = Build(true, false, "", "");
-            _client.RpcFeedbackSend(new RpcFeedbackSendRequest { Name = "Ann", Email = "ann@example.com", Message = "It broke", IncludeAttachment = true });
-            Assert.True(WaitForEnd().Finished);
+        _client.RpcFeedbackStart(new Empty());
+        var built = Build(true, false, "", "");
+        _client.RpcFeedbackSend(new RpcFeedbackSendRequest { Name = "Ann", Email = "ann@example.com", Message = "It broke", IncludeAttachment = true });
+        Assert.True(WaitForEnd().Finished);
 
-            var stored = Path.Combine(folder, "feedback-1");
-            var fields = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(stored, "fields.json")))!;
-            Assert.Equal(["Ann", "ann@example.com", Settings.Default.InstanceID.ToString(), "It broke"],
-                [fields["name"], fields["email"], fields["instance-id"], fields["message"]]);
-            Assert.Equal(built.FileSize, new FileInfo(Path.Combine(stored, fields["attachment"])).Length);
-        }
-        finally
-        {
-            web.Kill();
-        }
+        // FeedbackUrl points at the fixture's web stand-in, which stores each post.
+        var stored = Directory.GetDirectories(fixture.Web.Folder, "feedback-*").Single();
+        var fields = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(stored, "fields.json")))!;
+        Assert.Equal(["Ann", "ann@example.com", Settings.Default.InstanceID.ToString(), "It broke"],
+            [fields["name"], fields["email"], fields["instance-id"], fields["message"]]);
+        Assert.Equal(built.FileSize, new FileInfo(Path.Combine(stored, fields["attachment"])).Length);
     }
 
     [Fact]
