@@ -10,7 +10,7 @@ public sealed class PortableSettingsProvider : PortableSettingsProviderBase
 
     /// <summary>
     /// Binds every property of the given settings to this provider; the statics of both classes must
-    /// be set first.
+    /// be set first. The values are read on the first access or on the caller's Reload.
     /// </summary>
     public static void ApplyProvider(params ApplicationSettingsBase[] settingsList)
     {
@@ -24,8 +24,6 @@ public sealed class PortableSettingsProvider : PortableSettingsProviderBase
             {
                 property.Provider = provider;
             }
-
-            settings.Reload();
         }
     }
 }
