@@ -317,6 +317,7 @@ public class UpdateManager
             if (ValidateDownloadedFile(UpdateInfo!.NewVersion!, UpdateInfo.FileSize, updateFilePath))
             {
                 CommonLoggers.AppLogger.Info("[DownloadUpdate] Update file is already downloaded.");
+                UpdateBinaryIsAvailable = true;
                 _inProgress = false;
                 _state = UpdateManagerState.None;
                 return;

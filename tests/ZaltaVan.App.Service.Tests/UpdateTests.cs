@@ -67,6 +67,15 @@ public class UpdateTests(ServiceFixture fixture)
         Download(signed);
         Assert.False(signed.IsFailure, signed.FailureMessage);
         Assert.True(signed.UpdateBinaryIsAvailable);
+
+        // As after a restart: the valid file still on disk is available without a new download.
+        int Downloads() => _web.Requests().Split('\n').Count(line => line.StartsWith("GET /download/signed.exe"));
+        var downloads = Downloads();
+        var restarted = new UpdateManager(DateTime.Now, UpdateSchedule.Never, "test-instance");
+        Download(restarted);
+        Assert.False(restarted.IsFailure, restarted.FailureMessage);
+        Assert.True(restarted.UpdateBinaryIsAvailable);
+        Assert.Equal(downloads, Downloads());
     }
 
     [Fact]
