@@ -56,8 +56,8 @@ public sealed class WindowsBackgroundService : BackgroundService
     }
 
     /// <summary>
-    /// Builds the pipe ACL: ordinary users may read and write and open new instances but get no
-    /// FullControl, so they cannot change the pipe's permissions; Creator Owner and Local System
+    /// Builds the pipe ACL: ordinary users may read and write but get no FullControl, so they cannot
+    /// open their own instances of the pipe or change its permissions; Creator Owner and Local System
     /// get full control.
     /// </summary>
     private static PipeSecurity CreateSystemIoPipeSecurity()
@@ -70,7 +70,6 @@ public sealed class WindowsBackgroundService : BackgroundService
         pipeSecurity.AddAccessRule(new PipeAccessRule(si,
             PipeAccessRights.ReadData |
             PipeAccessRights.WriteData |
-            PipeAccessRights.CreateNewInstance |
             PipeAccessRights.ReadExtendedAttributes |
             PipeAccessRights.WriteExtendedAttributes |
             PipeAccessRights.ReadAttributes |

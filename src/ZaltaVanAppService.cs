@@ -225,6 +225,7 @@ public sealed class ZaltaVanAppService
     {
         using (_settingsLock.EnterScope())
         {
+            Settings.Default.Reload();
             AdjustConfigParametersLocked();
             ApplyUpdateScheduleLocked();
         }
@@ -233,9 +234,9 @@ public sealed class ZaltaVanAppService
     internal Settings ReadSettings()
     {
         using var scope = _settingsLock.EnterScope();
-        // Reload drops any unsaved changes in memory, including adjustments made by
-        // AdjustConfigParametersLocked.
+        // Reload drops any unsaved changes in memory, so the adjustments are made again.
         Settings.Default.Reload();
+        AdjustConfigParametersLocked();
         // The shared Settings.Default is returned, so callers read it after the lock is released.
         return Settings.Default;
     }

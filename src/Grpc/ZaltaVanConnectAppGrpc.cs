@@ -128,7 +128,7 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
             s.LogLevel = request.LogLevel;
             s.LogLimit = request.LogLimit;
             s.Reconnect = request.Reconnect;
-            s.LastUpdateCheck = request.LastUpdateCheck.ToDateTime().ToLocalTime();
+            s.LastUpdateCheck = request.LastUpdateCheck?.ToDateTime().ToLocalTime() ?? s.LastUpdateCheck;
             s.UpdateCheckSchedule = request.UpdateCheckSchedule;
             s.EnableJunkPackets = request.EnableJunkPackets;
             s.OverrideJunkPacketsSettings = request.OverrideJunkPacketsSettings;
@@ -635,6 +635,7 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
         {
             _logger.LogError("Feedback manager is not available");
             AppLogger.Error("[RpcFeedbackDownload] Feedback manager is not available.");
+            throw new RpcException(new Status(StatusCode.Internal, "Feedback manager is not available"));
         }
         else
         {

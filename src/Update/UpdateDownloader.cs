@@ -8,11 +8,7 @@ namespace ZaltaVan.App.Service.Update
     {
         NoError,
         ErrorHttp,
-        /// <summary>
-        /// ErrorNotSupported is set to 1, the same value as ErrorHttp, and the members after it
-        /// continue from 2, so values do not tell these two apart.
-        /// </summary>
-        ErrorNotSupported = 1,
+        ErrorNotSupported,
         ErrorJson,
         ErrorCanceled,
         ErrorTimeout,

@@ -55,8 +55,8 @@ public class UpdateFileDownloader : IDisposable
     public void Cancel()
     {
         _bCancelled = true;
-        // Before the download starts the source is still null; only the flag is set, and that
-        // marks the result as cancelled but does not stop the request.
+        // Before the download starts the source is still null; the worker then sees the flag and
+        // cancels the source it creates.
         _cancellationToken?.Cancel();
     }
 
@@ -155,7 +155,9 @@ public class UpdateFileDownloader : IDisposable
         {
             // Replaced on every call, so Cancel only reaches the most recent download. Timeout is
             // in seconds.
+            httpClient.Timeout = TimeSpan.FromSeconds(timeout);
             _cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(timeout));
+            if (_bCancelled) _cancellationToken.Cancel();
             response = await GetFileHttpClient(httpClient, url, fileStream, _cancellationToken, progress);
         }
 

@@ -21,7 +21,7 @@ public static class UpdateInstaller
         string arguments = $"/passive StartApp=1 InstallDotnetCheckbox=0 DisplayMsiUI=0 MyLocalAppDataFolder=\"{ApplicationEx.AppdataFolderPath}\"";
         try
         {
-            Process.Start(fileName, arguments);
+            Process.Start(fileName, arguments)?.Dispose();
             success = true;
         }
         catch (Exception ex)

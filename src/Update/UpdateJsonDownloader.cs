@@ -92,7 +92,10 @@ public class UpdateJsonDownloader : IDisposable
             {
                 // The timeout is in seconds and covers the whole request and JSON parse. When it
                 // expires, the resulting cancellation is stored as _error, not as Cancelled.
+                httpClient.Timeout = TimeSpan.FromSeconds(timeout);
                 _cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(timeout));
+                // A Cancel that came before the source existed only set the flag.
+                if (_bCancelled) _cancellationToken.Cancel();
                 updateJson = await GetJsonHttpClient(httpClient, ConstructJsonUrl(jsonUrl), _cancellationToken, timeout);
             }
         }

@@ -10,8 +10,8 @@ using System.Net;
 namespace ZaltaVan.App.Service.Update;
 
 /// <summary>
-/// Runs update checks on the chosen schedule and downloads or installs the installer. _inProgress
-/// allows only one check or download at a time, but it is read and set without a lock.
+/// Runs update checks on the chosen schedule and downloads or installs the installer. _inProgress,
+/// tested and set under the lock, allows only one check or download at a time.
 /// </summary>
 public class UpdateManager
 {
@@ -128,11 +128,14 @@ public class UpdateManager
     {
         // Checks from the scheduler and from CheckUpdate are dropped while a check or download is
         // running.
-        if (_inProgress) return;
+        lock (this)
+        {
+            if (_inProgress) return;
+            _inProgress = true;
+        }
         _state = UpdateManagerState.CheckingForUpdate;
         IsCanceled = false;
         IsFailure = false;
-        _inProgress = true;
         _jsonDownloader =
             new UpdateJsonDownloader(_appInstanceId ?? string.Empty, Settings.Default.UpdateUrl, timeout: 300);
         _jsonDownloader.GetJsonAsyncComplete += (s, e) =>
@@ -318,6 +321,7 @@ public class UpdateManager
             {
                 CommonLoggers.AppLogger.Info("[DownloadUpdate] Update file is already downloaded.");
                 UpdateBinaryIsAvailable = true;
+                if (installUpdate) UpdateInstaller.InstallUpdate(updateFilePath);
                 _inProgress = false;
                 _state = UpdateManagerState.None;
                 return;
@@ -341,8 +345,9 @@ public class UpdateManager
         var progress = new Progress<ICopyProgress>();
         progress.ProgressChanged += (_, copyProgress) =>
         {
-            // Fails with DivideByZeroException if ExpectedBytes is 0.
-            DownloadProgress = (int)(copyProgress.BytesTransferred * 100 / copyProgress.ExpectedBytes);
+            // ExpectedBytes is -1 when the server sends no length; the progress then stays as it is.
+            if (copyProgress.ExpectedBytes > 0)
+                DownloadProgress = (int)(copyProgress.BytesTransferred * 100 / copyProgress.ExpectedBytes);
         };
 
 
@@ -359,14 +364,16 @@ public class UpdateManager
             }
 
             toDispose!.Dispose();
-            if (e.Error != null)
+            // StatusCode throws for a cancelled download, so a cancel that came too late to stop
+            // the request fails here too.
+            if (e.Error != null || e.Cancelled)
             {
                 CommonLoggers.AppLogger.Error("[DownloadUpdate] (http) update downloading failed (exception)  " +
-                                              $"url={url} filename={updateFilePath} error={e.Error.Message}");
+                                              $"url={url} filename={updateFilePath} error={e.Error?.Message}");
 
                 UpdateBinaryIsAvailable = false;
                 IsFailure = true;
-                FailureMessage = e.Error.Message;
+                FailureMessage = e.Error?.Message ?? "Update download was canceled.";
                 _state = UpdateManagerState.None;
             }
             else
@@ -441,7 +448,11 @@ public class UpdateManager
 
     public bool DownloadUpdate()
     {
-        if (_inProgress || UpdateInfo == null || UpdateInfo.NewVersion == null || UpdateInfo.UpdateUrl == null) return false;
+        lock (this)
+        {
+            if (_inProgress || UpdateInfo == null || UpdateInfo.NewVersion == null || UpdateInfo.UpdateUrl == null) return false;
+            _inProgress = true;
+        }
         DownloadUpdate(false);
         return true;
     }
@@ -457,10 +468,11 @@ public class UpdateManager
 
         }
         var updateFilePath = Path.Combine(ApplicationEx.AppUpdateFolderPath, "zaltavan-secure-connect.exe");
-        // Installs whatever file is at the update path; this path does not validate the file
-        // again.
-        UpdateInstaller.InstallUpdate(updateFilePath);
+        // The file at the update path is validated again, as it may have been replaced or never
+        // downloaded.
+        var launched = ValidateDownloadedFile(UpdateInfo.NewVersion, UpdateInfo.FileSize, updateFilePath) &&
+                       UpdateInstaller.InstallUpdate(updateFilePath);
         _state = UpdateManagerState.None;
-        return true;
+        return launched;
     }
 }

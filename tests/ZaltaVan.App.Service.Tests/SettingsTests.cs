@@ -24,12 +24,15 @@ public class SettingsTests(ServiceFixture fixture)
         config.DisallowedApps = "game.exe";
         config.Jc = 4;
         config.EnableAnalytics = true;
+        // A client may leave the timestamp unset; the saved one stays.
+        var lastUpdateCheck = config.LastUpdateCheck;
+        config.LastUpdateCheck = null;
 
         Assert.Equal(0, _client.RpcSetServiceConfig(config).Status);
         // Crash reports are gated live by EnableAnalytics.
         Assert.True(SentrySupport.IsEnabled);
         SentrySupport.IsEnabled = false;
-        // AdjustConfigParametersLocked changes the values in memory only; a read reloads the file.
+        // AdjustConfigParametersLocked changes the values in memory only, and again after each reload.
         Assert.Equal(0, Settings.Default.ConnectionTimeout);
         Assert.Equal("0.0.0.0/0,::/0", Settings.Default.AllowedIPs);
 
@@ -38,7 +41,8 @@ public class SettingsTests(ServiceFixture fixture)
         Assert.Equal("game.exe", read.DisallowedApps);
         Assert.Equal(4, read.Jc);
         Assert.Equal(1000, read.LogLimit);
-        Assert.Equal(45, read.ConnectionTimeout);
+        Assert.Equal(0, read.ConnectionTimeout);
+        Assert.Equal(lastUpdateCheck, read.LastUpdateCheck);
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using Google.Protobuf.WellKnownTypes;
 using Xunit;
@@ -76,6 +78,67 @@ public class UpdateTests(ServiceFixture fixture)
         Assert.False(restarted.IsFailure, restarted.FailureMessage);
         Assert.True(restarted.UpdateBinaryIsAvailable);
         Assert.Equal(downloads, Downloads());
+        // Launching is Windows only: the failed launch is reported.
+        Assert.False(restarted.InstallUpdate());
+    }
+
+    [Fact]
+    public void InstallLaunchesNoFileThatFailsValidation()
+    {
+        WriteFeed("99.3", "setup.exe", 0);
+        var manager = new UpdateManager(DateTime.Now, UpdateSchedule.Never, "test-instance");
+        Check(manager);
+        var updateFile = Path.Combine(ApplicationEx.AppUpdateFolderPath, "zaltavan-secure-connect.exe");
+        var launched = Path.Combine(ServiceFixture.Root, "launched");
+        File.WriteAllText(updateFile, $"#!/bin/sh\ntouch '{launched}'\n");
+        File.SetUnixFileMode(updateFile, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        Assert.False(manager.InstallUpdate());
+        Assert.False(SpinWait.SpinUntil(() => File.Exists(launched), 2_000));
+    }
+
+    [Fact]
+    public void CancelRightAfterTheStartStopsTheRequestAndASecondDownloadIsRefused()
+    {
+        File.WriteAllBytes(Path.Combine(_web.Folder, "early.exe"), new byte[4096]);
+        WriteFeed("99.4", "early.exe", 4096);
+        var manager = new UpdateManager(DateTime.Now, UpdateSchedule.Never, "canceled-at-once");
+        Assert.True(manager.CheckUpdate());
+        manager.Cancel();
+        Assert.True(SpinWait.SpinUntil(() => !manager.InProgress, 30_000));
+        Assert.True(manager.IsCanceled);
+        Assert.DoesNotContain("canceled-at-once", _web.Requests());
+
+        Check(manager);
+        Assert.True(manager.DownloadUpdate());
+        Assert.False(manager.DownloadUpdate());
+        manager.Cancel();
+        Assert.True(SpinWait.SpinUntil(() => !manager.InProgress, 30_000));
+        Assert.True(manager.IsFailure);
+        Assert.DoesNotContain("GET /download/early.exe", _web.Requests());
+    }
+
+    [Fact]
+    public async Task DownloadWithoutALengthLeavesTheProgressAtZero()
+    {
+        // An HTTP/1.0 answer with no Content-Length: the body ends when the connection closes.
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var server = Task.Run(() =>
+        {
+            using var client = listener.AcceptTcpClient();
+            using var stream = client.GetStream();
+            _ = stream.Read(new byte[8192]);
+            stream.Write("HTTP/1.0 200 OK\r\n\r\n"u8);
+            stream.Write(new byte[4096]);
+        });
+        WriteFeed("99.5", "nolength.exe", 0, $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
+        var manager = new UpdateManager(DateTime.Now, UpdateSchedule.Never, "test-instance");
+
+        Download(manager);
+        await server.WaitAsync(TimeSpan.FromSeconds(30));
+        SpinWait.SpinUntil(() => manager.DownloadProgress != 0, 1_000);
+        Assert.Equal(0, manager.DownloadProgress);
     }
 
     [Fact]
@@ -103,10 +166,10 @@ public class UpdateTests(ServiceFixture fixture)
         Assert.True(SpinWait.SpinUntil(() => manager.UpdateBinaryIsAvailable || manager.IsFailure, 30_000));
     }
 
-    /// <summary>A feed announcing the file in the stand-in's folder for every architecture.</summary>
-    private string WriteFeed(string version, string file, long size)
+    /// <summary>A feed announcing the file in the stand-in's folder, or on server, for every architecture.</summary>
+    private string WriteFeed(string version, string file, long size, string? server = null)
     {
-        var url = $"{_web.Url}/download/{file}?file=1";
+        var url = $"{server ?? _web.Url}/download/{file}?file=1";
         var urls = new { windows_x64 = url, windows_x32 = url, windows_arm64 = url };
         var sizes = new { windows_x64 = size, windows_x32 = size, windows_arm64 = size };
         File.WriteAllText(Path.Combine(_web.Folder, "update.json"), JsonSerializer.Serialize(new
