@@ -24,7 +24,7 @@ public class Release
 
     [JsonPropertyName("fileSizes")] public FileSizes? fileSizes { get; set; }
 
-    public string DumpSting()
+    public string DumpString()
     {
         // Produces a tab-indented block for the update log; changes, release notes HTML and file
         // sizes are left out.

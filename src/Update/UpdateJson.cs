@@ -18,7 +18,7 @@ public class UpdateJson
 
     [JsonPropertyName("releases")] public List<Release>? releases { get; set; }
 
-    public string DumpSting()
+    public string DumpString()
     {
         var result = $"latest_version={latest_version}\n" +
                      $"release_date={release_date}\n" +
@@ -30,7 +30,7 @@ public class UpdateJson
             var index = 0;
             foreach (var release in releases!)
             {
-                result += $"\trelease[{index}]\n" + release.DumpSting();
+                result += $"\trelease[{index}]\n" + release.DumpString();
                 index++;
             }
         }

@@ -197,7 +197,7 @@ public class UpdateManager
                 return;
             }
             Version? latestVersion = null;
-            CommonLoggers.AppLogger.Info("[UpdateManager] json=\n" + updateJson.DumpSting());
+            CommonLoggers.AppLogger.Info("[UpdateManager] json=\n" + updateJson.DumpString());
             try
             {
                 // jsonUpdate schema
