@@ -75,9 +75,9 @@ public class UpdateFileDownloader : IDisposable
         {
             try
             {
-                // The _url must already contain a query string, because ConstructJsonUrl appends
+                // The _url must already contain a query string, because ConstructDownloadUrl appends
                 // parameters starting with '&'.
-                var task = GetAsyncAsyncInternal(ConstructJsonUrl(_url), _fileStream, progress, _timeout);
+                var task = GetFileAsyncInternal(ConstructDownloadUrl(_url), _fileStream, progress, _timeout);
                 task.Wait();
                 e.Result = task.Result;
 
@@ -147,7 +147,7 @@ public class UpdateFileDownloader : IDisposable
         backgroundWorker.RunWorkerAsync();
     }
 
-    private async Task<HttpResponseMessage> GetAsyncAsyncInternal(string url, FileStream fileStream, Progress<ICopyProgress> progress, int timeout)
+    private async Task<HttpResponseMessage> GetFileAsyncInternal(string url, FileStream fileStream, Progress<ICopyProgress> progress, int timeout)
     {
         HttpResponseMessage response = null;
 
@@ -174,7 +174,7 @@ public class UpdateFileDownloader : IDisposable
         }
         catch (Exception ex)
         {
-            CommonLoggers.AppLogger.Error("[[" + nameof(UpdateFileDownloader) + "." + nameof(GetFileHttpClient) + "] exception url=" + uri + " error=" + ex.Message);
+            CommonLoggers.AppLogger.Error("[" + nameof(UpdateFileDownloader) + "." + nameof(GetFileHttpClient) + "] exception url=" + uri + " error=" + ex.Message);
             _error = ex;
         }
 
@@ -182,7 +182,7 @@ public class UpdateFileDownloader : IDisposable
         return null;
     }
 
-    private string ConstructJsonUrl(string url)
+    private string ConstructDownloadUrl(string url)
     {
         return url
                 + "&channel=application"
@@ -210,10 +210,10 @@ public class UpdateFileDownloader : IDisposable
             }
             else
             {
-                var url2 = new Uri(url);
+                var uri = new Uri(url);
                 // With no Content-Disposition the name comes from the last path segment of the
                 // URL, with the query ignored.
-                return Path.GetFileName(url2.AbsolutePath);
+                return Path.GetFileName(uri.AbsolutePath);
             }
         }
     }
@@ -223,7 +223,7 @@ public class UpdateFileDownloader : IDisposable
         return CertificateUtilities.IsFileSigned(filePath);
     }
 
-    #region IDispose Support
+    #region IDisposable Support
 
     public void Dispose()
     {
@@ -249,5 +249,5 @@ public class UpdateFileDownloader : IDisposable
         }
     }
 
-    #endregion IDispose Support
+    #endregion IDisposable Support
 }

@@ -55,11 +55,9 @@ public class UpdateJsonDownloader : IDisposable
     /// </summary>
     public void GetJsonAsync()
     {
-#pragma warning disable CS0612
         // BackgroundWorker raises RunWorkerCompleted on the captured synchronization context if
         // there is one, or on a thread-pool thread otherwise.
         var backgroundWorker = new BackgroundWorker();
-#pragma warning restore CS0612
         backgroundWorker.DoWork += (s, e) =>
         {
             var task = GetJsonAsyncInternal(_url, _timeout);
@@ -115,8 +113,7 @@ public class UpdateJsonDownloader : IDisposable
     {
         try
         {
-            var httpResponseMessage = await httpClient.GetFromJsonAsync<UpdateJson>(uri, cts.Token);
-            return httpResponseMessage;
+            return await httpClient.GetFromJsonAsync<UpdateJson>(uri, cts.Token);
         }
         catch (HttpRequestException e)
         {
