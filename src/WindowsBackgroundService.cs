@@ -32,7 +32,7 @@ public sealed class WindowsBackgroundService : BackgroundService
     private readonly ZaltaVanAppService _appService;
     private NamedPipeServer _appServer;
 
-    public WindowsBackgroundService(IHostApplicationLifetime lifetime, ZaltaVanAppService appService, ILogger<WindowsBackgroundService> logger) : base()
+    public WindowsBackgroundService(IHostApplicationLifetime lifetime, ZaltaVanAppService appService, ILogger<WindowsBackgroundService> logger)
     {
         // Set before subscribing below, so the static power handler already has an instance if an
         // event arrives right away.
@@ -230,8 +230,7 @@ public sealed class WindowsBackgroundService : BackgroundService
 
         stoppingToken.Register(() => Nlog.CommonLoggers.AppLogger.Info("StoppingToken fired"));
 
-        CancellationToken ct = _lifetime.ApplicationStopping;
-        ct.Register(() => Nlog.CommonLoggers.AppLogger.Info("Host is stopping"));
+        _lifetime.ApplicationStopping.Register(() => Nlog.CommonLoggers.AppLogger.Info("Host is stopping"));
 
         try
         {

@@ -21,8 +21,6 @@ internal static class CommonLoggers
             CleanupLogs(LogsCleanupCts.Token);
         });
 
-        NlogBuilder = null;
-
         var logsPath = ApplicationEx.SvcLogsFolderPath;
 
         if (!Directory.Exists(logsPath))

@@ -49,4 +49,4 @@ public class UpdateDownloadCompletedEventArgs : AsyncCompletedEventArgs
             return base.UserState;
         }
     }
-};
+}

@@ -84,7 +84,7 @@ public class UpdateFileDownloader : IDisposable
                 var response = task.Result;
                 if (response != null && !response.IsSuccessStatusCode)
                 {
-                    CommonLoggers.AppLogger.Error($"[{nameof(UpdateFileDownloader)}.{nameof(GetFileAsync)}] download failed code={task.Result.StatusCode}");
+                    CommonLoggers.AppLogger.Error($"[{nameof(UpdateFileDownloader)}.{nameof(GetFileAsync)}] download failed code={response.StatusCode}");
                 }
             }
             catch (Exception ex)

@@ -16,12 +16,11 @@ public static class UpdateInstaller
         var success = false;
 
         CommonLoggers.AppLogger.Info("Launching update " + updateFile + " /passive StartApp=1 InstallDotnetCheckbox=0 DisplayMsiUI=0");
-        string fileName = updateFile;
         // The AppData path is quoted so paths with spaces arrive as one property value.
         string arguments = $"/passive StartApp=1 InstallDotnetCheckbox=0 DisplayMsiUI=0 MyLocalAppDataFolder=\"{ApplicationEx.AppdataFolderPath}\"";
         try
         {
-            Process.Start(fileName, arguments)?.Dispose();
+            Process.Start(updateFile, arguments)?.Dispose();
             success = true;
         }
         catch (Exception ex)

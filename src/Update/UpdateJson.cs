@@ -25,10 +25,9 @@ public class UpdateJson
                      $"minimum_supported_version={minimum_supported_version}\n";
         if (releases != null)
         {
-            // The ?. is redundant inside the null check, but it does no harm.
-            result += $"releases[{releases?.Count}]=\n";
+            result += $"releases[{releases.Count}]=\n";
             var index = 0;
-            foreach (var release in releases!)
+            foreach (var release in releases)
             {
                 result += $"\trelease[{index}]\n" + release.DumpString();
                 index++;
@@ -71,14 +70,14 @@ public class UpdateJson
             {
                 if (releases?[0].fileSizes?.windowsx64 != null)
                 {
-                    result = (long)releases[0].fileSizes!.windowsx64!;
+                    result = releases[0].fileSizes!.windowsx64;
                 }
             }
             else
             {
                 if (releases?[0].fileSizes?.windowsarm64 != null)
                 {
-                    result = (long)releases[0].fileSizes!.windowsarm64!;
+                    result = releases[0].fileSizes!.windowsarm64;
                 }
             }
         }
@@ -86,7 +85,7 @@ public class UpdateJson
         {
             if (releases?[0].fileSizes?.windowsx32 != null)
             {
-                result = (long)releases[0].fileSizes!.windowsx32!;
+                result = releases[0].fileSizes!.windowsx32;
             }
         }
 
