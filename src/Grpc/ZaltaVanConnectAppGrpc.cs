@@ -185,13 +185,13 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
         catch (FileNotFoundException e)
         {
             AppLogger.Error("Getting profile " + request.Profile + " failed. File not found");
-            status = unchecked((int)0xc00f0008);
+            status = (int)SrvOperationStatus.SrvProfileNotFound;
             message = e.Message;
         }
         catch (Exception e)
         {
             AppLogger.Error("Getting profile " + request.Profile + " failed. Error=" + e.Message);
-            status = unchecked((int)0xc00f0007);
+            status = (int)SrvOperationStatus.SrvInternalError;
             message = e.Message;
         }
 
@@ -226,13 +226,13 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
         catch (FileNotFoundException e)
         {
             AppLogger.Error("Failed to update " + request.Profile + ". File not found");
-            status = unchecked((int)0xc00f0008);
+            status = (int)SrvOperationStatus.SrvProfileNotFound;
             message = e.Message;
         }
         catch (Exception e)
         {
             AppLogger.Error("Failed to update " + request.Profile + ". Error=" + e.Message);
-            status = unchecked((int)0xc00f0007);
+            status = (int)SrvOperationStatus.SrvInternalError;
             message = e.Message;
         }
 
@@ -266,13 +266,13 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
         catch (FileNotFoundException e)
         {
             AppLogger.Error("Failed to remove " + request.Profile + ". File not found");
-            status = unchecked((int)0xc00f0008);
+            status = (int)SrvOperationStatus.SrvProfileNotFound;
             message = e.Message;
         }
         catch (Exception e)
         {
             AppLogger.Error("Failed to remove " + request.Profile + ". Error=" + e.Message);
-            status = unchecked((int)0xc00f0007);
+            status = (int)SrvOperationStatus.SrvInternalError;
             message = e.Message;
         }
 
@@ -306,13 +306,13 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
         catch (FileNotFoundException e)
         {
             AppLogger.Error("Failed to duplicate " + request.Profile + ". File not found");
-            status = unchecked((int)0xc00f0008);
+            status = (int)SrvOperationStatus.SrvProfileNotFound;
             message = e.Message;
         }
         catch (Exception e)
         {
             AppLogger.Error("Failed to duplicate " + request.Profile + ". Error=" + e.Message);
-            status = unchecked((int)0xc00f0007);
+            status = (int)SrvOperationStatus.SrvInternalError;
             message = e.Message;
         }
 
@@ -346,13 +346,13 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
         catch (FileNotFoundException e)
         {
             AppLogger.Error("Failed to import " + request.Profile + ". File not found");
-            status = unchecked((int)0xc00f0008);
+            status = (int)SrvOperationStatus.SrvProfileNotFound;
             message = e.Message;
         }
         catch (Exception e)
         {
             AppLogger.Error("Failed to import " + request.Profile + ". Error=" + e.Message);
-            status = unchecked((int)0xc00f0007);
+            status = (int)SrvOperationStatus.SrvInternalError;
             message = e.Message;
         }
 
@@ -386,13 +386,13 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
         catch (FileNotFoundException e)
         {
             AppLogger.Error("[Export] Getting profile " + request.Profile + " failed. File not found");
-            status = unchecked((int)0xc00f0008);
+            status = (int)SrvOperationStatus.SrvProfileNotFound;
             message = e.Message;
         }
         catch (Exception e)
         {
             AppLogger.Error("[Export] Getting profile " + request.Profile + " failed. Error=" + e.Message);
-            status = unchecked((int)0xc00f0007);
+            status = (int)SrvOperationStatus.SrvInternalError;
             message = e.Message;
         }
 
@@ -427,13 +427,13 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
         catch (FileNotFoundException e)
         {
             AppLogger.Error("Failed to rename " + request.Profile + ". File not found");
-            status = unchecked((int)0xc00f0008);
+            status = (int)SrvOperationStatus.SrvProfileNotFound;
             message = e.Message;
         }
         catch (Exception e)
         {
             AppLogger.Error($"Failed to rename {request.Profile} to {request.NewName}. Error={e.Message}");
-            status = unchecked((int)0xc00f0007);
+            status = (int)SrvOperationStatus.SrvInternalError;
             message = e.Message;
         }
 
@@ -486,7 +486,7 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
         var feedbackManager = _appService.GetFeedbackManager();
         if (feedbackManager == null)
         {
-            response.Status = unchecked((int)0xc00f0007);
+            response.Status = (int)SrvOperationStatus.SrvInternalError;
             _logger.LogError("Feedback manager is not available");
             AppLogger.Error("[RpcFeedbackBuild] Feedback manager is not available.");
         }
@@ -516,7 +516,7 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
         var feedbackManager = _appService.GetFeedbackManager();
         if (feedbackManager == null)
         {
-            response.Status = unchecked((int)0xc00f0007);
+            response.Status = (int)SrvOperationStatus.SrvInternalError;
             _logger.LogError("Feedback manager is not available");
             AppLogger.Error("[RpcFeedbackSend] Feedback manager is not available.");
         }
@@ -542,7 +542,7 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
         var feedbackManager = _appService.GetFeedbackManager();
         if (feedbackManager == null)
         {
-            response.Status = unchecked((int)0xc00f0007);
+            response.Status = (int)SrvOperationStatus.SrvInternalError;
             _logger.LogError("Feedback manager is not available");
             AppLogger.Error("[RpcFeedbackGetStatus] Feedback manager is not available.");
         }
@@ -565,7 +565,7 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
             if (feedbackManager.IsFailed)
             {
                 AppLogger.Error("[RpcFeedbackGetStatus] Feedback operation was failed.");
-                response.Status = unchecked((int)0xc00f0001);
+                response.Status = (int)SrvOperationStatus.SrvStatusUnsuccessful;
             }
             else
             {
@@ -726,7 +726,7 @@ public class ZaltaVanConnectAppGrpc(ZaltaVanAppService appService, ILogger<Windo
         return response;
     }
 
-    private static int LicenseStatus(LicenseCode code) => code == LicenseCode.LIC_OK ? 0 : unchecked((int)0xc00f0001);
+    private static int LicenseStatus(LicenseCode code) => code == LicenseCode.LIC_OK ? 0 : (int)SrvOperationStatus.SrvStatusUnsuccessful;
 
     private static string LicenseMessage(LicenseCode code) => code == LicenseCode.LIC_OK ? string.Empty : code.ToString();
 
