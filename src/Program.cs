@@ -46,7 +46,7 @@ internal class Program
             if (ex != null)
                 AppLogger.Error($"Exception details: {ex}");
         };
-        // 1. SETTINGS INITIALIZATION
+
         PortableSettingsProviderBase.AllRoaming = true;
         // All provider statics must be set before ApplyProvider, because the provider reads them
         // when it binds to Settings.Default.
@@ -70,20 +70,19 @@ internal class Program
         AppLogger.Info("Starting ZaltaVan Secure Connect APP Service v=" + ApplicationEx.AppVersionString);
 
 
-        // 2. DIRECTORY ENSURING
-        var appdataFolder = ApplicationEx.AppConfigFolderPath;
+        var appConfigFolder = ApplicationEx.AppConfigFolderPath;
         // This runs after the settings load, even though that load already uses the same folder as
         // its settings directory.
-        if (!Directory.Exists(appdataFolder))
+        if (!Directory.Exists(appConfigFolder))
         {
-            AppLogger.Info($"Creating appconfig folder {appdataFolder}");
+            AppLogger.Info($"Creating appconfig folder {appConfigFolder}");
             try
             {
-                Directory.CreateDirectory(appdataFolder);
+                Directory.CreateDirectory(appConfigFolder);
             }
             catch (Exception exception)
             {
-                AppLogger.Error($"Failed to create directory {appdataFolder} " +
+                AppLogger.Error($"Failed to create directory {appConfigFolder} " +
                                 $"error={exception.Message}");
                 // Rethrowing ends Main here, so no crash dump cleanup, host or logging shutdown
                 // step runs after this failure.
@@ -91,10 +90,8 @@ internal class Program
             }
         }
 
-        // 2a. CLEANUP OLD CRASH DUMPS
         CrashDumpManager.CleanupOldDumps();
 
-        // 3. LOGGING HOST CONFIGURATION
         AppLogger.Info($"Config dump:");
         AppLogger.Info($"AutoConnect={Settings.Default.AutoConnect}");
         AppLogger.Info($"ActiveConfig={Settings.Default.ActiveConfig}");
@@ -150,7 +147,6 @@ internal class Program
         AppLogger.Info($"ProhibitLicenseDeletion={Settings.Default.ProhibitLicenseDeletion}");
         AppLogger.Info($"ProhibitLicenseSetActive={Settings.Default.ProhibitLicenseSetActive}");
 
-        // 4. REMOTE SUPPORT LIBRARY INITIALIZATION
         SentrySupport.InitSentrySupport();
         // Crash reporting is initialised unconditionally and then gated by the EnableAnalytics
         // setting.

@@ -111,17 +111,17 @@ public sealed class ZaltaVanAppService
             ApplicationEx.AppUpdateFolderPath
         ];
 
-        foreach (var arg in dirs)
+        foreach (var dir in dirs)
         {
             try
             {
                 // CreateDirectory does nothing for a folder that exists; any other failure is
                 // logged and rethrown, which stops the constructor.
-                Directory.CreateDirectory(arg);
+                Directory.CreateDirectory(dir);
             }
             catch (Exception ce)
             {
-                Nlog.CommonLoggers.AppLogger.Error($"Failed to create directory {arg} " +
+                Nlog.CommonLoggers.AppLogger.Error($"Failed to create directory {dir} " +
                                                    $"error={ce.Message}");
                 throw;
             }
